@@ -171,7 +171,7 @@ internal static class Program
                     uint pid = sc.GetProcessID;
                     if (pid != 0)
                     {
-                        try { name = System.Diagnostics.Process.GetProcessById((int)pid).ProcessName; }
+                        try { using var process = System.Diagnostics.Process.GetProcessById((int)pid); name = process.ProcessName; }
                         catch { name = "pid" + pid; }
                     }
                     else name = "System";
@@ -342,10 +342,11 @@ internal static class Program
             byte peak = (byte)Math.Clamp((int)(sc.Peak * 100), 0, 100);
             p[off + 0] = vol;
             p[off + 1] = peak;
-            // Only the first 12 UTF-8 bytes are copied. The rest of the slot stays zero from the
-            // fresh array.
+            // At most the first 12 UTF-8 bytes are copied, ending on a whole character. The rest of
+            // the slot stays zero from the fresh array.
             var nameBytes = Encoding.UTF8.GetBytes(sc.Name);
             int copy = Math.Min(Protocol.NameChars, nameBytes.Length);
+            while (copy < nameBytes.Length && (nameBytes[copy] & 0xC0) == 0x80) copy--;
             Array.Copy(nameBytes, 0, p, off + 2, copy);
             off += Protocol.SlotSize;
         }
