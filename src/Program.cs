@@ -93,8 +93,7 @@ internal static class Program
         {
             try
             {
-                int maxOut = dev.GetMaxOutputReportLength();
-                if (maxOut < Protocol.OutputSize && dev.GetMaxFeatureReportLength() < Protocol.OutputSize)
+                if (dev.GetMaxOutputReportLength() < Protocol.OutputSize && dev.GetMaxFeatureReportLength() < Protocol.OutputSize)
                 {
                     // всё равно возьмём — Write пытается sendable report.
                 }
@@ -223,16 +222,14 @@ internal static class Program
 
         // HidSharp обычно даёт report без report-id префикса? На Windows Read возвращает report без
         // ID, если устройство использует один report. Принимаем вариант, когда 0-й байт == ReportId.
-        int o = 0;
-        if (buf[0] == Protocol.ReportIdInput) o = 0; // OK
-        else return; // неизвестный report
+        if (buf[0] != Protocol.ReportIdInput) return; // неизвестный report
 
         // Encoder bytes are signed deltas: 0xFF reads as -1, so one detent either way moves by
         // one.
-        sbyte enc1 = (sbyte)buf[o + 1];
-        sbyte enc2 = (sbyte)buf[o + 2];
-        byte flags = buf[o + 3];
-        byte potPct = buf[o + 4];
+        sbyte enc1 = (sbyte)buf[1];
+        sbyte enc2 = (sbyte)buf[2];
+        byte flags = buf[3];
+        byte potPct = buf[4];
 
         // Список сессий (синхронно; refresh UI раз в 50 мс достаточно)
         var sessions = CollectSessions(enumerator);
@@ -259,10 +256,9 @@ internal static class Program
                 try
                 {
                     var sc = sessions[_selected];
-                    float cur = sc.Volume;
                     // Each detent is 2 %: a delta of 3 raises 40 % to 46 %, and the setter clamps
                     // at 0 and 100 %.
-                    sc.Volume = cur + enc2 * 0.02f;
+                    sc.Volume += enc2 * 0.02f;
                     Console.WriteLine($"  vol[{sc.Name}]={(int)(sc.Volume * 100)}%");
                 }
                 catch (Exception ex)
@@ -352,8 +348,7 @@ internal static class Program
         }
 
         // Не пишем одно и то же (минимум HID bandwidth)
-        var alreadyWritten = _lastOutPayload is not null && p.AsSpan().SequenceEqual(_lastOutPayload);
-        if (alreadyWritten) return;
+        if (_lastOutPayload is not null && p.AsSpan().SequenceEqual(_lastOutPayload)) return;
 
         try
         {
